@@ -1,0 +1,17 @@
+using Deskfolio.Server.Models;
+using Microsoft.Extensions.Logging;
+
+namespace Deskfolio.Server.Services;
+
+/// <summary>
+/// Bundles the file path and draft mail fields with a status message.
+/// </summary>
+public sealed record EmailPrepareResult(
+    string FilePath,
+    string To,
+    string Subject,
+    string Body,
+    bool FolderOpened,
+    string Message);
+
+public sealed record MailClientResult(bool Opened, string Message);
