@@ -1,5 +1,5 @@
 using Deskfolio.Server.Data;
-using Deskfolio.Server.Domain;
+using Deskfolio.Server.Models;
 using Microsoft.EntityFrameworkCore;
 
 namespace Deskfolio.Server.Api;

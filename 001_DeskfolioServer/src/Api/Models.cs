@@ -3,27 +3,6 @@ using Deskfolio.Server.Models;
 
 namespace Deskfolio.Server.Api;
 
-/// <summary>
-/// DaysMax is nullable, so a bucket may have no upper bound; check for null before comparing a day
-/// count against it.
-/// </summary>
-public record AgingBucketDto(string Label, int DaysMin, int? DaysMax, int Count, decimal Total);
-
-/// <summary>
-/// DueDate can be null while DaysOverdue is a plain int, so every row carries an overdue count.
-/// </summary>
-public record OutstandingRowDto(
-    int InvoiceId,
-    string Number,
-    string ClientName,
-    DateTime IssueDate,
-    DateTime? DueDate,
-    int DaysOverdue,
-    string Bucket,
-    decimal Total,
-    decimal Paid,
-    decimal Remaining);
-
 public record OutstandingReportDto(
     DateTime AsOfUtc,
     IReadOnlyList<AgingBucketDto> Buckets,

@@ -1,6 +1,6 @@
 using Deskfolio.Server.Api.Pdf;
 using Deskfolio.Server.Data;
-using Deskfolio.Server.Domain;
+using Deskfolio.Server.Models;
 using Microsoft.EntityFrameworkCore;
 
 namespace Deskfolio.Server.Api;
@@ -20,13 +20,12 @@ public record OutstandingRowDto(
 public static class ReportEndpoints
 {
     /// <summary>
-    /// Only invoices in these statuses count as open in all three reports.
+    /// Only invoices in these statuses count as open in both reports. Part-paid and overdue
+    /// invoices are still Sent.
     /// </summary>
     private static readonly DocumentStatus[] OpenIssuedStatuses = new[]
     {
-        DocumentStatus.Issued,
-        DocumentStatus.PartiallyPaid,
-        DocumentStatus.Overdue
+        DocumentStatus.Sent
     };
 
     public static void MapReportEndpoints(this WebApplication app)
@@ -98,47 +97,6 @@ public static class ReportEndpoints
                 .Select(a => new AgingBucketDto(a.Bucket, a.Count, a.Total))
                 .ToArray();
             return Results.Ok(result);
-        });
-
-        app.MapGet("/api/reports/outstanding", async (DeskfolioDbContext db) =>
-        {
-            // Rows are sorted by due date, or by issue date when there is no due date.
-            var docs = await db.Documents
-                .Where(d => d.Type == DocumentType.Invoice && OpenIssuedStatuses.Contains(d.Status))
-                .Include(d => d.Client)
-                .Include(d => d.Payments)
-                .AsNoTracking()
-                .OrderBy(d => d.DueDate ?? d.IssueDate)
-                .ToListAsync();
-
-            var today = DateTime.UtcNow.Date;
-            var rows = docs.Select(doc =>
-            {
-                var paid = doc.Payments.Sum(p => (decimal?)p.Amount) ?? 0m;
-                var balance = doc.Total - paid;
-                var daysPastDue = doc.DueDate is not null && doc.DueDate.Value.Date < today
-                    ? (int)(today - doc.DueDate.Value.Date).TotalDays
-                    : 0;
-                // This bucketing must stay in step with the aging endpoint so both reports agree.
-                var bucket = daysPastDue == 0 ? "Current"
-                    : daysPastDue <= 30 ? "1–30 days"
-                    : daysPastDue <= 60 ? "31–60 days"
-                    : daysPastDue <= 90 ? "61–90 days"
-                    : "90+ days";
-
-                return new OutstandingRowDto(
-                    doc.Number,
-                    doc.Client?.Name,
-                    doc.IssueDate,
-                    doc.DueDate,
-                    daysPastDue,
-                    bucket,
-                    doc.Total,
-                    paid,
-                    balance);
-            }).ToList();
-
-            return Results.Ok(rows);
         });
 
         app.MapGet(

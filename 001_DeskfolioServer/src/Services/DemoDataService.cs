@@ -84,11 +84,11 @@ public sealed class DemoDataService
         var inv1 = await documents.CreateAsync(new CreateDocumentCommand(
             DocumentType.Invoice,
             Client("Marisol Vega").Id,
-            DocumentDate: today.AddDays(-75),
+            IssueDate: today.AddDays(-75),
             DueDate: today.AddDays(-45),
             Notes: "Sample invoice, intentionally past due.",
             Terms: "Net 30",
-            DiscountType: DiscountKind.None,
+            DiscountKind: DiscountKind.None,
             DiscountValue: 0m,
             LineItems:
             [
@@ -102,10 +102,11 @@ public sealed class DemoDataService
         var inv2 = await documents.CreateAsync(new CreateDocumentCommand(
             DocumentType.Invoice,
             Client("Devin Okafor").Id,
-            DocumentDate: today.AddDays(-20),
+            IssueDate: today.AddDays(-20),
             DueDate: today.AddDays(10),
+            Notes: null,
             Terms: "Net 15",
-            DiscountType: DiscountKind.None,
+            DiscountKind: DiscountKind.None,
             DiscountValue: 0m,
             LineItems:
             [
@@ -118,9 +119,9 @@ public sealed class DemoDataService
         var partialAmount = Math.Round(inv2.Total * 0.4m, 2, MidpointRounding.AwayFromZero);
         await documents.AddPaymentAsync(inv2.Id, new AddPaymentCommand(
             partialAmount,
-            PaidDate: DateOnly.FromDateTime(today.AddDays(-5)),
+            Date: DateOnly.FromDateTime(today.AddDays(-5)),
             Method: "bank transfer",
-            Note: "Sample: partial payment."), cancellationToken);
+            Notes: "Sample: partial payment."), cancellationToken);
         docCount++;
         paymentCount++;
 
@@ -128,10 +129,11 @@ public sealed class DemoDataService
         var inv3 = await documents.CreateAsync(new CreateDocumentCommand(
             DocumentType.Invoice,
             Client("Priya Raman").Id,
-            DocumentDate: today.AddDays(-40),
+            IssueDate: today.AddDays(-40),
             DueDate: today.AddDays(-10),
+            Notes: null,
             Terms: "Net 30",
-            DiscountType: DiscountKind.None,
+            DiscountKind: DiscountKind.None,
             DiscountValue: 0m,
             LineItems:
             [
@@ -147,11 +149,11 @@ public sealed class DemoDataService
         await documents.CreateAsync(new CreateDocumentCommand(
             DocumentType.Invoice,
             Client("Tom Peterson").Id,
-            DocumentDate: today.AddDays(-2),
+            IssueDate: today.AddDays(-2),
             DueDate: today.AddDays(43),
             Notes: "Sample draft with a 10% invoice discount and mixed tax rates.",
             Terms: "Net 45",
-            DiscountType: DiscountKind.Percent,
+            DiscountKind: DiscountKind.Percent,
             DiscountValue: 10m,
             LineItems:
             [
@@ -164,10 +166,11 @@ public sealed class DemoDataService
         var inv5 = await documents.CreateAsync(new CreateDocumentCommand(
             DocumentType.Invoice,
             Client("Elena Castillo").Id,
-            DocumentDate: today.AddDays(-60),
+            IssueDate: today.AddDays(-60),
             DueDate: today.AddDays(-30),
+            Notes: null,
             Terms: "Net 30",
-            DiscountType: DiscountKind.None,
+            DiscountKind: DiscountKind.None,
             DiscountValue: 0m,
             LineItems:
             [
@@ -183,10 +186,11 @@ public sealed class DemoDataService
         var inv6 = await documents.CreateAsync(new CreateDocumentCommand(
             DocumentType.Invoice,
             Client("Devin Okafor").Id,
-            DocumentDate: today,
+            IssueDate: today,
             DueDate: today.AddDays(30),
+            Notes: null,
             Terms: "Net 30",
-            DiscountType: DiscountKind.None,
+            DiscountKind: DiscountKind.None,
             DiscountValue: 0m,
             LineItems:
             [
@@ -199,10 +203,11 @@ public sealed class DemoDataService
         var est1 = await documents.CreateAsync(new CreateDocumentCommand(
             DocumentType.Estimate,
             Client("Marisol Vega").Id,
-            DocumentDate: today.AddDays(-10),
+            IssueDate: today.AddDays(-10),
             DueDate: today.AddDays(20),
+            Notes: null,
             Terms: "Quote valid 30 days",
-            DiscountType: DiscountKind.None,
+            DiscountKind: DiscountKind.None,
             DiscountValue: 0m,
             LineItems:
             [
@@ -215,10 +220,11 @@ public sealed class DemoDataService
         var est2 = await documents.CreateAsync(new CreateDocumentCommand(
             DocumentType.Estimate,
             Client("Priya Raman").Id,
-            DocumentDate: today.AddDays(-15),
+            IssueDate: today.AddDays(-15),
             DueDate: today.AddDays(15),
+            Notes: null,
             Terms: "Quote valid 30 days",
-            DiscountType: DiscountKind.None,
+            DiscountKind: DiscountKind.None,
             DiscountValue: 0m,
             LineItems:
             [
@@ -234,10 +240,11 @@ public sealed class DemoDataService
         var est3 = await documents.CreateAsync(new CreateDocumentCommand(
             DocumentType.Estimate,
             Client("Tom Peterson").Id,
-            DocumentDate: today.AddDays(-25),
+            IssueDate: today.AddDays(-25),
             DueDate: today.AddDays(-5),
+            Notes: null,
             Terms: "Quote valid 30 days",
-            DiscountType: DiscountKind.None,
+            DiscountKind: DiscountKind.None,
             DiscountValue: 0m,
             LineItems:
             [
@@ -251,10 +258,11 @@ public sealed class DemoDataService
         await documents.CreateAsync(new CreateDocumentCommand(
             DocumentType.Estimate,
             Client("Elena Castillo").Id,
-            DocumentDate: today.AddDays(-1),
+            IssueDate: today.AddDays(-1),
             DueDate: today.AddDays(29),
+            Notes: null,
             Terms: "Quote valid 30 days",
-            DiscountType: DiscountKind.None,
+            DiscountKind: DiscountKind.None,
             DiscountValue: 0m,
             LineItems:
             [

@@ -110,8 +110,8 @@ public sealed class DocumentPdfService(DeskfolioDbContext db)
             DiscountAmount: document.DiscountAmount,
             TaxAmount: document.TaxAmount,
             Total: document.Total,
-            AmountPaid: amountPaid,
-            Balance: balance,
+            PaidTotal: amountPaid,
+            BalanceDue: balance,
             CurrencyCode: string.IsNullOrWhiteSpace(document.CurrencyCode) ? "USD" : document.CurrencyCode,
             CurrencySymbol: string.IsNullOrWhiteSpace(document.CurrencySymbol) ? "$" : document.CurrencySymbol,
             BusinessName: string.IsNullOrWhiteSpace(profile?.BusinessName) ? "Your Business" : profile!.BusinessName!,
@@ -119,11 +119,11 @@ public sealed class DocumentPdfService(DeskfolioDbContext db)
             BusinessContactLine: string.IsNullOrWhiteSpace(businessContact) ? null : businessContact,
             TaxId: profile?.TaxId,
             BankDetails: profile?.BankDetails,
-            ClientCompanyName: document.Client?.CompanyName,
-            ClientName: document.Client?.Name,
+            ClientCompany: document.Client?.CompanyName,
+            ClientContact: document.Client?.Name,
             ClientAttention: document.Client?.Attention,
             ClientAccountNumber: document.Client?.AccountNumber,
-            ClientBillingAddress: document.Client?.BillingAddress);
+            ClientAddress: document.Client?.BillingAddress);
     }
 
     /// <summary>

@@ -709,7 +709,7 @@ public sealed class DocumentService
             // No discount: the persisted value is normalized to 0 so the
             // totals' discount_value is 0 regardless of what the caller sent.
             DiscountKind.None => (DiscountKind.None, 0m),
-            DiscountKind.Percent or DiscountKind.Amount => (kind, value),
+            DiscountKind.Percent or DiscountKind.Flat => (kind, value),
             _ => throw DomainException.BadRequest($"Unknown discount kind '{kind}'.")
         };
     }
