@@ -326,10 +326,10 @@ namespace QuestPDF.Fluent
 
         internal void Render(StringBuilder html)
         {
-            html.Append($"<div style=\"display:grid;grid-template-columns:{string.Join(" ", columns.Widths)}\">");
+            html.Append($"<div style=\"display:grid;padding:0.5pt;grid-template-columns:{string.Join(" ", columns.Widths)}\">");
             foreach (var cell in header.Cells.Concat(body.Cells))
             {
-                // Half-point overlaps let neighbouring cell borders draw as one line.
+                // Half-point overlaps, inside the grid's padding, let neighbouring cell borders draw as one line.
                 html.Append("<div style=\"margin:-0.5pt\">");
                 cell.Render(html, fill: true);
                 html.Append("</div>");
