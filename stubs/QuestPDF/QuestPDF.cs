@@ -20,9 +20,7 @@ namespace QuestPDF.Infrastructure
 {
     public enum LicenseType
     {
-        Community,
         Professional,
-        Enterprise,
     }
 
     public interface IContainer;
