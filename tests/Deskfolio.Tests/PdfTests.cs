@@ -68,21 +68,43 @@ public class PdfTests
     [Fact]
     public async Task Email_saves_the_pdf_and_drafts_the_message()
     {
-        await using var t = await TestServer.StartAsync();
-        var invoice = await t.CreateSentInvoice((await t.CreateClient(email: " devin@example.com ")).Id, 250m);
+        // A recording xdg-open first on PATH stands for the desktop's handler.
+        var bin = Directory.CreateTempSubdirectory("deskfolio-bin-").FullName;
+        var record = Path.Combine(bin, "calls.txt");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> '{record}'\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+        try
+        {
+            await using var t = await TestServer.StartAsync();
+            var invoice = await t.CreateSentInvoice((await t.CreateClient(email: " devin@example.com ")).Id, 250m);
 
-        var prepared = await t.Json<EmailPrepareResult>(Post, $"/api/documents/{invoice.Id}/email");
-        Assert.Equal(Path.Combine(t.Server.DataDirectory, "pdfs", "INV-2025-0001.pdf"), prepared.FilePath);
-        Assert.StartsWith("%PDF", await File.ReadAllTextAsync(prepared.FilePath));
-        Assert.Equal(("devin@example.com", "Invoice INV-2025-0001"), (prepared.To, prepared.Subject));
-        Assert.Contains("(total $250.00)", prepared.Body);
-        Assert.Contains(prepared.FilePath, prepared.Message);
+            var prepared = await t.Json<EmailPrepareResult>(Post, $"/api/documents/{invoice.Id}/email");
+            Assert.Equal(Path.Combine(t.Server.DataDirectory, "pdfs", "INV-2025-0001.pdf"), prepared.FilePath);
+            Assert.StartsWith("%PDF", await File.ReadAllTextAsync(prepared.FilePath));
+            Assert.Equal(("devin@example.com", "Invoice INV-2025-0001"), (prepared.To, prepared.Subject));
+            Assert.Contains("(total $250.00)", prepared.Body);
+            Assert.Contains(prepared.FilePath, prepared.Message);
 
-        var mail = await t.Json<MailClientResult>(Post, $"/api/documents/{invoice.Id}/email/open-mail-client");
-        Assert.Contains(mail.Opened ? "Mail client opened for devin@example.com" : "No mail client detected", mail.Message);
+            var mail = await t.Json<MailClientResult>(Post, $"/api/documents/{invoice.Id}/email/open-mail-client");
+            Assert.True(mail.Opened, mail.Message);
+            Assert.Contains("Mail client opened for devin@example.com", mail.Message);
+            string? mailto = null;
+            for (var i = 0; i < 100 && mailto is null; i++)
+            {
+                await Task.Delay(50);
+                mailto = File.Exists(record) ? File.ReadAllLines(record).FirstOrDefault(l => l.StartsWith("mailto:")) : null;
+            }
+            Assert.StartsWith("mailto:devin@example.com?subject=Invoice%20INV-2025-0001&body=", mailto);
 
-        var noEmail = await t.CreateSentInvoice((await t.CreateClient("Ann", email: null)).Id, 10m);
-        Assert.Contains("no email address", await t.Error(Post, $"/api/documents/{noEmail.Id}/email", null, HttpStatusCode.BadRequest));
+            var noEmail = await t.CreateSentInvoice((await t.CreateClient("Ann", email: null)).Id, 10m);
+            Assert.Contains("no email address", await t.Error(Post, $"/api/documents/{noEmail.Id}/email", null, HttpStatusCode.BadRequest));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
     }
 
     [Fact]

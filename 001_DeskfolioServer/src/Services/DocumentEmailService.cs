@@ -126,10 +126,11 @@ public sealed class DocumentEmailService
 
     /// <summary>
     /// Each part is escaped separately, so a space, '&amp;' or '?' in the subject or body cannot
-    /// end that parameter early or start a new one.
+    /// end that parameter early or start a new one. The address keeps its '@' literal, since
+    /// Uri refuses a mailto: whose '@' is escaped.
     /// </summary>
     private static string BuildMailto(string email, string subject, string body) =>
-        "mailto:" + Uri.EscapeDataString(email.Trim())
+        "mailto:" + Uri.EscapeDataString(email.Trim()).Replace("%40", "@")
         + "?subject=" + Uri.EscapeDataString(subject)
         + "&body=" + Uri.EscapeDataString(body);
 }
