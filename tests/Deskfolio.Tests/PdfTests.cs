@@ -71,8 +71,9 @@ public class PdfTests
         // A recording xdg-open first on PATH stands for the desktop's handler.
         var bin = Directory.CreateTempSubdirectory("deskfolio-bin-").FullName;
         var record = Path.Combine(bin, "calls.txt");
-        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> '{record}'\n");
-        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var opener = Path.Combine(bin, "xdg-open");
+        File.WriteAllText(opener, $"#!/bin/sh\necho \"$1\" >> '{record}'\n");
+        File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         var path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
         try
@@ -104,6 +105,7 @@ public class PdfTests
         finally
         {
             Environment.SetEnvironmentVariable("PATH", path);
+            Directory.Delete(bin, recursive: true);
         }
     }
 
