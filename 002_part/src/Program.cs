@@ -29,8 +29,15 @@ public class Program
                 .Center()
                 .Load(appUri);
 
-            // Hand any new-window request off to the system browser instead of ignoring it.
-            window.RegisterNewWindowRequestedHandler((_, e) => OpenExternal(e.Uri));
+            // Hand any new-window request for a web page off to the system browser instead of
+            // ignoring it; other schemes, such as local files, are never launched.
+            window.RegisterNewWindowRequestedHandler((_, e) =>
+            {
+                if (e.Uri.IsAbsoluteUri && (e.Uri.Scheme == Uri.UriSchemeHttp || e.Uri.Scheme == Uri.UriSchemeHttps))
+                {
+                    OpenExternal(e.Uri);
+                }
+            });
             window.RegisterNavigationStartingHandler((_, e) =>
             {
                 // IsAbsoluteUri is checked first because IsLoopback throws on relative URIs;

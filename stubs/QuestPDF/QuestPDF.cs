@@ -23,6 +23,12 @@ namespace QuestPDF.Infrastructure
         Professional,
     }
 
+    public enum FontWeight
+    {
+        Normal = 400,
+        Bold = 700,
+    }
+
     public interface IContainer;
 
     public sealed class PageSize(float width, float height)
@@ -38,6 +44,7 @@ namespace QuestPDF.Infrastructure
 
         public TextStyle FontSize(float size) => Add($"font-size:{Pt(size)}");
         public TextStyle Bold() => Add("font-weight:bold");
+        public TextStyle Weight(FontWeight weight) => Add($"font-weight:{(int)weight}");
         public TextStyle FontColor(string color) => Add($"color:{color}");
 
         internal string Css => string.Join(";", css);

@@ -127,14 +127,15 @@ public class ApiJobTests
         var invoice = await t.CreateSentInvoice((await t.CreateClient()).Id, 100m);
         var url = $"/api/documents/{invoice.Id}/payments";
 
-        var part = await t.Json<DocumentDetailDto>(Post, url, new AddPaymentCommand(40m, new DateOnly(2025, 4, 1), " Card ", null), HttpStatusCode.Created);
-        Assert.Equal((DocumentStatus.Sent, 60m, true, "Card"), (part.Status, part.BalanceDue, part.IsPartiallyPaid, part.Payments[0].Method));
+        // More than half the balance, so a payment counted twice would mark it Paid.
+        var part = await t.Json<DocumentDetailDto>(Post, url, new AddPaymentCommand(60m, new DateOnly(2025, 4, 1), " Card ", null), HttpStatusCode.Created);
+        Assert.Equal((DocumentStatus.Sent, 40m, true, "Card"), (part.Status, part.BalanceDue, part.IsPartiallyPaid, part.Payments[0].Method));
 
-        var full = await t.Json<DocumentDetailDto>(Post, url, new AddPaymentCommand(60m, null, null, null), HttpStatusCode.Created);
+        var full = await t.Json<DocumentDetailDto>(Post, url, new AddPaymentCommand(40m, null, null, null), HttpStatusCode.Created);
         Assert.Equal((DocumentStatus.Paid, 0m, true), (full.Status, full.BalanceDue, full.IsFullyPaid));
 
-        var undone = await t.Json<DocumentDetailDto>(Delete, $"{url}/{full.Payments.Single(p => p.Amount == 60m).Id}");
-        Assert.Equal((DocumentStatus.Sent, 60m), (undone.Status, undone.BalanceDue));
+        var undone = await t.Json<DocumentDetailDto>(Delete, $"{url}/{full.Payments.Single(p => p.Amount == 40m).Id}");
+        Assert.Equal((DocumentStatus.Sent, 40m), (undone.Status, undone.BalanceDue));
         await t.Send(Delete, $"{url}/9999", expected: HttpStatusCode.NotFound);
     }
 

@@ -24,6 +24,9 @@ public class RuleTests
         var mixed = TotalsCalculator.Calculate([new LineInput(1m, 0.10m, 5m), new LineInput(1m, 0.10m, 15m)], DiscountKind.None, 0m);
         Assert.Equal(0.02m, mixed.TaxAmount);
         Assert.Equal([0.01m, 0.01m], mixed.TaxBreakdown.Select(g => g.Tax));
+        // The delta passes over a larger 0% group.
+        var zeroRated = TotalsCalculator.Calculate([new LineInput(1m, 100m, 0m), new LineInput(1m, 0.10m, 5m), new LineInput(1m, 0.10m, 15m)], DiscountKind.None, 0m);
+        Assert.Equal([0m, 0.01m, 0.01m], zeroRated.TaxBreakdown.Select(g => g.Tax));
 
         var credit = TotalsCalculator.Calculate([new LineInput(1m, 10m, 10m), new LineInput(-1m, 20m, 10m)], DiscountKind.Percent, 10m);
         Assert.Equal((0m, 0m, 0m), (credit.DiscountAmount, credit.DiscountedTotal, credit.TaxAmount));

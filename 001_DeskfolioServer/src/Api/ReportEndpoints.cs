@@ -32,8 +32,8 @@ public static class ReportEndpoints
     {
         app.MapGet("/api/reports/aging", async (DeskfolioDbContext db) =>
         {
-            // SQLite cannot translate decimal SUM server-side, so aggregate client-side;
-            // an accounting app has a small invoice count, so this is well within reason.
+            // EF Core's SQLite provider sums the decimal payments in the query with its own
+            // ef_sum function; the buckets are filled client-side below.
             var open = await db.Documents
                 .Where(d => d.Type == DocumentType.Invoice
                             && OpenIssuedStatuses.Contains(d.Status))

@@ -305,9 +305,9 @@ public sealed class DocumentPdfService(DeskfolioDbContext db)
 
             foreach (var (label, value, bold) in m.TotalsRows())
             {
-                // Rows flagged bold are set at 10.5 pt instead of 9.5 pt.
-                table.Cell().Element(TotalLabelCell).Text(label).FontSize(bold ? 10.5f : 9.5f).Bold();
-                table.Cell().Element(TotalValueCell).AlignRight().Text(value).FontSize(bold ? 10.5f : 9.5f).Bold();
+                // Rows flagged bold are set bold at 10.5 pt instead of 9.5 pt.
+                table.Cell().Element(TotalLabelCell).Text(label).FontSize(bold ? 10.5f : 9.5f).Weight(bold ? FontWeight.Bold : FontWeight.Normal);
+                table.Cell().Element(TotalValueCell).AlignRight().Text(value).FontSize(bold ? 10.5f : 9.5f).Weight(bold ? FontWeight.Bold : FontWeight.Normal);
             }
         });
     }
@@ -445,9 +445,9 @@ public sealed class DocumentPdfService(DeskfolioDbContext db)
             {
                 col.Item().Row(row =>
                 {
-                    // Label and value widths total 225 pt. Flagged rows are set at 11 pt.
-                    row.ConstantItem(130).Text(label).FontSize(bold ? 11 : 9.5f).Bold();
-                    row.ConstantItem(95).AlignRight().Text(value).FontSize(bold ? 11 : 9.5f).Bold();
+                    // Label and value widths total 225 pt. Flagged rows are set bold at 11 pt.
+                    row.ConstantItem(130).Text(label).FontSize(bold ? 11 : 9.5f).Weight(bold ? FontWeight.Bold : FontWeight.Normal);
+                    row.ConstantItem(95).AlignRight().Text(value).FontSize(bold ? 11 : 9.5f).Weight(bold ? FontWeight.Bold : FontWeight.Normal);
                 });
             }
         });

@@ -401,6 +401,8 @@ public sealed class DocumentService
                 throw DomainException.Conflict($"{document.Number} is void — no payments can be recorded.");
         }
 
+        // Summed before Add, since the tracked document.Payments picks up the new row at once.
+        var totalAfter = PaidTotal(document) + command.Amount;
         _db.Payments.Add(new Payment
         {
             DocumentId = id,
@@ -412,7 +414,6 @@ public sealed class DocumentService
         });
 
         // Only Sent auto-derives; a Paid document stays Paid.
-        var totalAfter = PaidTotal(document) + command.Amount;
         if (document.Status == DocumentStatus.Sent && totalAfter >= document.Total)
         {
             document.Status = DocumentStatus.Paid;

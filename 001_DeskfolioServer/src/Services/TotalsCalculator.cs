@@ -176,13 +176,14 @@ public static class TotalsCalculator
             if (delta != 0m)
             {
                 // Pick the largest tax-causing group deterministically
-                // (latest group wins ties).
-                var targetIndex = 0;
+                // (latest group wins ties). Zero-rate groups cause no tax and are passed over; a
+                // delta means some group has a rate.
+                var targetIndex = -1;
                 // The index is shared with taxBreakdown because both lists were filled in the same
                 // order. Using >= hands a tie to the later (higher-rate) group.
-                for (var i = 1; i < groups.Count; i++)
+                for (var i = 0; i < groups.Count; i++)
                 {
-                    if (groups[i].RawTaxable >= groups[targetIndex].RawTaxable)
+                    if (groups[i].Rate != 0m && (targetIndex < 0 || groups[i].RawTaxable >= groups[targetIndex].RawTaxable))
                     {
                         targetIndex = i;
                     }
