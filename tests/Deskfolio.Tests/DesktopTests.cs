@@ -90,6 +90,6 @@ public class DesktopTests
             root = root.Parent!;
         }
 
-        return Path.Combine(root.FullName, "002_part", "bin", output.Parent!.Name, output.Name, "Deskfolio.dll");
+        return Path.Combine(root.FullName, "Deskfolio", "bin", output.Parent!.Name, output.Name, "Deskfolio.dll");
     }
 }
