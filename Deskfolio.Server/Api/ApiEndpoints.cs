@@ -53,16 +53,16 @@ public static class ApiEndpoints
         // Every route below is mapped under the /api prefix.
         var api = app.MapGroup("/api");
 
-        // Pure calculation — no document id until Create/Update (P1-002).
+        // Pure calculation — no document id until Create/Update.
         api.MapPost("/documents/calculate", CalculateTotals);
 
-        // Workspace + Dashboard feed (P1-003): list & detail reads.
+        // Workspace + Dashboard feed: list & detail reads.
         api.MapGet("/documents", ListDocuments);
         // The :int constraint means a non-integer id does not match this route, so routing returns
         // 404 before the handler runs.
         api.MapGet("/documents/{id:int}", GetDocument);
 
-        // Editor & Payment command path (P1-004).
+        // Editor & Payment command path.
         api.MapPost("/documents", CreateDocument);
         api.MapPut("/documents/{id:int}", UpdateDocument);
         api.MapDelete("/documents/{id:int}", DeleteDocument);
@@ -70,33 +70,33 @@ public static class ApiEndpoints
         api.MapDelete("/demo", ClearDemo);
         api.MapGet("/entitlements", Entitlements);
 
-        // Lifecycle commands (P1-005).
+        // Lifecycle commands.
         api.MapPost("/documents/{id:int}/sent", MarkSent);
         api.MapPost("/documents/{id:int}/paid", MarkPaid);
         api.MapPost("/documents/{id:int}/void", VoidDocument);
         api.MapPost("/documents/{id:int}/duplicate", DuplicateDocument);
 
-        // Estimate conversion (P1-007): approve ⇒ new invoice; decline ⇒ closed.
+        // Estimate conversion: approve ⇒ new invoice; decline ⇒ closed.
         api.MapPost("/documents/{id:int}/accept", AcceptEstimate);
         api.MapPost("/documents/{id:int}/decline", DeclineEstimate);
 
-        // Payment Recorder (P1-006).
+        // Payment Recorder.
         api.MapPost("/documents/{id:int}/payments", AddPayment);
         api.MapDelete("/documents/{id:int}/payments/{paymentId:int}", DeletePayment);
 
-        // PDF export (P1-008): local file, no network; opening it is the user's call.
+        // PDF export: local file, no network; opening it is the user's call.
         api.MapGet("/documents/{id:int}/pdf", GetDocumentPdf);
 
-        // Email Composer seam (P1-016): local file/opener/copy path only.
+        // Email Composer seam: local file/opener/copy path only.
         api.MapPost("/documents/{id:int}/email", PrepareEmail);
         api.MapPost("/documents/{id:int}/email/open-mail-client", OpenMailClientDraft);
 
-        // Data ownership export (P1-018): local CSV downloads only, no network.
+        // Data ownership export: local CSV downloads only, no network.
         api.MapGet("/export/documents.csv", ExportDocumentsCsv);
         api.MapGet("/export/payments.csv", ExportPaymentsCsv);
         api.MapGet("/export/clients.csv", ExportClientsCsv);
 
-        // Reports catalog (slot 7). Definitions live in ReportService; outputs stay local/offline.
+        // Reports catalog. Definitions live in ReportService; outputs stay local/offline.
         api.MapGet("/reports/outstanding", GetOutstandingReport);
         api.MapGet("/reports/income", GetIncomeReport);
         api.MapGet("/reports/drafts", GetDraftsReport);
@@ -105,23 +105,23 @@ public static class ApiEndpoints
         api.MapGet("/reports/income-by-client.csv", ExportIncomeByClientReportCsv);
         api.MapGet("/reports/drafts.csv", ExportDraftsReportCsv);
 
-        // Numbering admin (P1-010): audited void-gap reports only.
+        // Numbering admin: audited void-gap reports only.
         api.MapGet("/numbering/gaps", DetectNumberingGaps);
 
-        // Client directory (P1-011): CRUD; PDF frozen bill-to survives mutation.
+        // Client directory: CRUD; PDF frozen bill-to survives mutation.
         api.MapGet("/clients", ListClients);
         api.MapGet("/clients/{id:int}", GetClient);
         api.MapPost("/clients", CreateClient);
         api.MapPut("/clients/{id:int}", UpdateClient);
         api.MapDelete("/clients/{id:int}", DeleteClient);
 
-        // Catalog / product (P1-012): reusable line descriptions, quick-add prefills only.
+        // Catalog / product: reusable line descriptions, quick-add prefills only.
         api.MapGet("/catalog", ListCatalog);
         api.MapPost("/catalog", CreateCatalogItem);
         api.MapPut("/catalog/{id:int}", UpdateCatalogItem);
         api.MapDelete("/catalog/{id:int}", DeleteCatalogItem);
 
-        // Business profile (P1-013): singleton PDF letterhead; document freeze is the compliance anchor.
+        // Business profile: singleton PDF letterhead; document freeze is the compliance anchor.
         api.MapGet("/profile", GetProfile);
         api.MapPut("/profile", UpsertProfile);
     }
@@ -361,12 +361,12 @@ public static class ApiEndpoints
         return Results.Json(dto);
     }
 
-    // ---- PDF export (P1-008) ----------------------------------------------
+    // ---- PDF export ------------------------------------------------------
 
     /// <summary>
     /// Renders the frozen-snapshot invoice/estimate PDF (ADR-0008) and streams
     /// it as a file. No file is written to the workspace — the offline UI
-    /// saves it via a native dialog; Electron downloads it. No network calls.
+    /// saves it via a native dialog. No network calls.
     /// </summary>
     private static async Task<IResult> GetDocumentPdf(
         int id,
@@ -381,7 +381,7 @@ public static class ApiEndpoints
         return Results.File(bytes, "application/pdf", fileName);
     }
 
-    // ---- Email Composer (P1-016) ------------------------------------------
+    // ---- Email Composer --------------------------------------------------
 
     private static async Task<IResult> PrepareEmail(
         int id,
@@ -402,7 +402,7 @@ public static class ApiEndpoints
         return Results.Json(result);
     }
 
-    // ---- Data ownership export (P1-018) -----------------------------------
+    // ---- Data ownership export -------------------------------------------
 
     /// <summary>Invoices/estimates register as CSV: one row per document, money rounded at source (ADR-0001).</summary>
     private static async Task<IResult> ExportDocumentsCsv(
@@ -514,7 +514,7 @@ public static class ApiEndpoints
             CsvExporter.FileName("clients"));
     }
 
-    // ---- Reports catalog (slot 7) -----------------------------------------
+    // ---- Reports catalog -------------------------------------------------
 
     private static async Task<IResult> GetOutstandingReport(ReportService reports, CancellationToken ct)
     {
@@ -639,7 +639,7 @@ public static class ApiEndpoints
         return Results.Json(gaps);
     }
 
-    // ---- clients (P1-011) -------------------------------------------------
+    // ---- clients ---------------------------------------------------------
 
     private static async Task<IResult> ListClients(DeskfolioDbContext db, CancellationToken ct)
     {
@@ -754,7 +754,7 @@ public static class ApiEndpoints
         return Results.NoContent();
     }
 
-    // ---- catalog (P1-012) -------------------------------------------------
+    // ---- catalog ---------------------------------------------------------
 
     private static async Task<IResult> ListCatalog(DeskfolioDbContext db, CancellationToken ct)
     {
@@ -830,7 +830,7 @@ public static class ApiEndpoints
         return Results.NoContent();
     }
 
-    // ---- business profile (P1-013) ----------------------------------------
+    // ---- business profile ------------------------------------------------
 
     private static async Task<IResult> GetProfile(DeskfolioDbContext db, CancellationToken ct)
     {
