@@ -998,7 +998,7 @@ public static class ApiEndpoints
         // The default year comes from the UTC clock, so near the new year it can differ from the
         // user's local calendar year.
         DateTime now = DateTime.UtcNow.Date;
-        var defaultWindow = new DateOnly(now.Year, 1, 1);
+        var defaultStart = new DateOnly(now.Year, 1, 1);
         var defaultEnd = new DateOnly(now.Year, 12, 31);
 
         DateOnly? parsedFrom = ParseIsoDate(from, nameof(from));
@@ -1006,7 +1006,7 @@ public static class ApiEndpoints
 
         // Each bound falls back on its own. Supplying only 'from' still ends the window on 31
         // December of the current UTC year.
-        return (parsedFrom ?? defaultWindow, parsedTo ?? defaultEnd);
+        return (parsedFrom ?? defaultStart, parsedTo ?? defaultEnd);
     }
 
     private static DateOnly? ParseIsoDate(string? value, string parameterName)

@@ -31,7 +31,7 @@ public sealed class DocumentService
             ?? throw DomainException.BadRequest($"Client {command.ClientId} not found.");
 
         // Domain guard: ClientId must be a positive integer
-        ValidateClientCommandFields(command.ClientId);
+        ValidateClientId(command.ClientId);
 
         // Time of day is dropped so due dates and overdue checks work on whole days. Example:
         // issue date 3 March with 30-day terms gives a due date of 2 April.
@@ -688,7 +688,7 @@ public sealed class DocumentService
     /// <summary>Upper bound on the magnitude of a line's quantity and unit rate.</summary>
     private const decimal MaxMagnitude = 999_999_999.99m;
 
-    private static void ValidateClientCommandFields(int clientId)
+    private static void ValidateClientId(int clientId)
     {
         if (clientId <= 0)
         {
