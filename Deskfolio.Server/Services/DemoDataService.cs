@@ -45,7 +45,7 @@ public sealed class DemoDataService
         var now = DateTime.UtcNow;
 
         // Addresses are single-line.
-        var sampleClients = new[]
+        var sampleClients = new (string Name, string Company, string? Attention, string? AccountNumber, string Email, string Address, int TermsDays)[]
         {
             ("Marisol Vega", "Blue Ridge Coffee Roasters", "Accounts Payable", "BRC-1042", "ap@blueridgecoffee.example", "18 Roastery Lane, Asheville, NC 28801", 30),
             ("Devin Okafor", "Harbor Dental Group", "Front Office", "HDG-77", "billing@hardbordental.example", "402 Harbor View Drive, San Diego, CA 92101", 15),
@@ -54,15 +54,15 @@ public sealed class DemoDataService
             ("Elena Castillo", "Lakeview Bookkeeping", null, null, "elena@lakeviewbookkeeping.example", "9 Harbor Way, San Diego, CA 92110", 30)
         };
 
-        var clients = sampleClients.Select((s, i) => new Client
+        var clients = sampleClients.Select(s => new Client
         {
-            Name = s.Item1,
-            CompanyName = s.Item2,
-            Attention = s.Item3,
-            AccountNumber = s.Item4,
-            Email = s.Item5,
-            BillingAddress = s.Item6,
-            PaymentTermsDays = s.Item7,
+            Name = s.Name,
+            CompanyName = s.Company,
+            Attention = s.Attention,
+            AccountNumber = s.AccountNumber,
+            Email = s.Email,
+            BillingAddress = s.Address,
+            PaymentTermsDays = s.TermsDays,
             CreatedAtUtc = now,
             UpdatedAtUtc = now
         }).ToList();
@@ -116,7 +116,7 @@ public sealed class DemoDataService
         await documents.MarkSentAsync(inv2.Id, cancellationToken);
         // The payment is 40% of the total, rounded to cents, so it stays below the balance. For
         // example, a total of 100.01 gives 40.004, which rounds to 40.00.
-        var partialAmount = Math.Round(inv2.Total * 0.4m, 2, MidpointRounding.AwayFromZero);
+        var partialAmount = Math.Round(inv2.Total * 0.4m, TotalsCalculator.MoneyScale, MidpointRounding.AwayFromZero);
         await documents.AddPaymentAsync(inv2.Id, new AddPaymentCommand(
             partialAmount,
             Date: DateOnly.FromDateTime(today.AddDays(-5)),
@@ -271,7 +271,7 @@ public sealed class DemoDataService
         docCount++;
 
         // 11) Catalog items (skip descriptions that already exist).
-        var sampleCatalog = new[]
+        var sampleCatalog = new (string Description, decimal Quantity, decimal UnitRate)[]
         {
             ("Hourly consulting", 1m, 150m),
             ("Discovery workshop (per day)", 1m, 450m),
@@ -286,12 +286,12 @@ public sealed class DemoDataService
                 .ToListAsync(cancellationToken))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         db.CatalogItems.AddRange(sampleCatalog
-            .Where(s => !existingDescriptions.Contains(s.Item1))
+            .Where(s => !existingDescriptions.Contains(s.Description))
             .Select(s => new CatalogItem
             {
-                Description = s.Item1,
-                DefaultQuantity = s.Item2,
-                DefaultUnitRate = s.Item3,
+                Description = s.Description,
+                DefaultQuantity = s.Quantity,
+                DefaultUnitRate = s.UnitRate,
                 CreatedAtUtc = now,
                 UpdatedAtUtc = now
             }));
