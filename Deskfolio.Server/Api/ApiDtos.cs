@@ -1,5 +1,4 @@
 using Deskfolio.Server.Models;
-using System.ComponentModel.DataAnnotations;
 
 namespace Deskfolio.Server.Api;
 

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Deskfolio.Server.Models;
 
 namespace Deskfolio.Server.Api;
@@ -9,8 +8,8 @@ namespace Deskfolio.Server.Api;
 public record CreateDocumentCommand(
     DocumentType Type,
     int ClientId,
-    System.DateTime? IssueDate,
-    System.DateTime? DueDate,
+    DateTime? IssueDate,
+    DateTime? DueDate,
     string? Notes,
     string? Terms,
     DiscountKind DiscountKind,
@@ -24,8 +23,8 @@ public record CreateDocumentCommand(
 /// </summary>
 public record UpdateDocumentCommand(
     int ClientId,
-    System.DateTime? IssueDate,
-    System.DateTime? DueDate,
+    DateTime? IssueDate,
+    DateTime? DueDate,
     string? Notes,
     string? Terms,
     DiscountKind DiscountKind,
@@ -34,4 +33,4 @@ public record UpdateDocumentCommand(
     string? PurchaseOrderNumber = null,
     string? Project = null);
 
-public record AddPaymentCommand(decimal Amount, System.DateOnly? Date, string? Method, string? Notes);
+public record AddPaymentCommand(decimal Amount, DateOnly? Date, string? Method, string? Notes);

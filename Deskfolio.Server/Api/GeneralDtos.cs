@@ -1,5 +1,3 @@
-using Deskfolio.Server.Models;
-
 namespace Deskfolio.Server.Api;
 
 public record ClientDto(

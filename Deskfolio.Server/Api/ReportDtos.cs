@@ -1,4 +1,3 @@
-using System.Text.Json.Serialization;
 using Deskfolio.Server.Models;
 
 namespace Deskfolio.Server.Api;

@@ -87,7 +87,7 @@ public sealed class DocumentPdfService(DeskfolioDbContext db)
 
         // Any type other than Invoice is labelled "Estimate".
         return new PdfModel(
-            DocumentKind: document.Type == Deskfolio.Server.Models.DocumentType.Invoice ? "Invoice" : "Estimate",
+            DocumentKind: document.Type == DocumentType.Invoice ? "Invoice" : "Estimate",
             Number: document.Number,
             IssueDate: document.IssueDate.Date.ToString("M/d/yyyy", CultureInfo.InvariantCulture),
             DueDate: document.DueDate?.ToString("M/d/yyyy", CultureInfo.InvariantCulture),

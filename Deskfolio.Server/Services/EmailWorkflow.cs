@@ -1,6 +1,3 @@
-using Deskfolio.Server.Models;
-using Microsoft.Extensions.Logging;
-
 namespace Deskfolio.Server.Services;
 
 /// <summary>
