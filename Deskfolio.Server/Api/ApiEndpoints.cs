@@ -157,7 +157,7 @@ public static class ApiEndpoints
             // -999999999.99 are accepted. Keeping both factors within this bound caps a line
             // product near 1e18, far inside the decimal range of about 7.9e28, so quantity times
             // rate cannot overflow.
-            if (Math.Abs(cmd.Quantity) > 999_999_999.99m || Math.Abs(cmd.UnitRate) > 999_999_999.99m)
+            if (Math.Abs(cmd.Quantity) > DocumentService.MaxMagnitude || Math.Abs(cmd.UnitRate) > DocumentService.MaxMagnitude)
             {
                 throw DomainException.BadRequest("Quantity and unit rate must be within ±999999999.99.");
             }

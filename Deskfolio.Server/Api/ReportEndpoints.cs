@@ -115,7 +115,7 @@ public static class ReportEndpoints
                 // Balances are computed once and indexed by position. The row at index i below
                 // must line up with docs[i].
                 var balances = docs
-                    .Select(doc => doc.Total - (doc.Payments.Sum(p => (decimal?)p.Amount) ?? 0m))
+                    .Select(doc => doc.Total - doc.Payments.Sum(p => p.Amount))
                     .ToArray();
                 var totalOutstanding = balances.Sum();
 

@@ -686,7 +686,7 @@ public sealed class DocumentService
         ?? throw DomainException.NotFound($"Document {id} not found.");
 
     /// <summary>Upper bound on the magnitude of a line's quantity and unit rate.</summary>
-    private const decimal MaxMagnitude = 999_999_999.99m;
+    internal const decimal MaxMagnitude = 999_999_999.99m;
 
     private static void ValidateClientId(int clientId)
     {
